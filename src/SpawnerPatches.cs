@@ -28,14 +28,14 @@ public static class SpawnerPatches
   [HarmonyPatch(typeof(SpawnArea), nameof(SpawnArea.UpdateSpawn))]
   [HarmonyTranspiler]
   private static IEnumerable<CodeInstruction> SpawnAreaUpdateSpawn(IEnumerable<CodeInstruction> instructions) => new CodeMatcher(instructions)
-    .MatchForward(false,
+    .MatchStartForward(
       new CodeMatch(OpCodes.Ldfld, AccessTools.Field(typeof(SpawnArea), "m_triggerDistance")))
     .Set(OpCodes.Call, AccessTools.Method(typeof(SpawnerPatches), nameof(SpawnAreaRange))).InstructionEnumeration();
 
   [HarmonyPatch(typeof(CreatureSpawner), nameof(CreatureSpawner.UpdateSpawner))]
   [HarmonyTranspiler]
   private static IEnumerable<CodeInstruction> CreatureSpawnerUpdateSpawner(IEnumerable<CodeInstruction> instructions) =>
-    new CodeMatcher(instructions).MatchForward(false,
+    new CodeMatcher(instructions).MatchStartForward(
         new CodeMatch(OpCodes.Ldfld, AccessTools.Field(typeof(CreatureSpawner), "m_triggerDistance")))
       .Repeat(matcher => matcher.SetAndAdvance(OpCodes.Call,
         AccessTools.Method(typeof(SpawnerPatches), nameof(CreatureSpawnerRange)))).InstructionEnumeration();

@@ -50,7 +50,7 @@ public static class ZonePatches
   [HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.PointInsideActiveArea))]
   [HarmonyTranspiler]
   private static IEnumerable<CodeInstruction> PointInsideActiveArea_Transpiler(IEnumerable<CodeInstruction> instructions)
-    => new CodeMatcher(instructions).MatchForward(false, new CodeMatch(OpCodes.Ldc_R4, 1.5f))
+    => new CodeMatcher(instructions).MatchStartForward(new CodeMatch(OpCodes.Ldc_R4, 1.5f))
       .Set(OpCodes.Call, AccessTools.Method(typeof(ZonePatches), nameof(ActiveRange))).InstructionEnumeration();
 
   [HarmonyPatch(typeof(ZNetScene), nameof(ZNetScene.PointInsideActiveArea))]
@@ -76,7 +76,7 @@ public static class ZonePatches
   [HarmonyTranspiler]
   private static IEnumerable<CodeInstruction>
     FindSectorObjects_Transpiler(IEnumerable<CodeInstruction> instructions) => new CodeMatcher(instructions)
-    .MatchForward(false,
+    .MatchStartForward(
       new CodeMatch(OpCodes.Callvirt,
         AccessTools.Method(typeof(HashSet<ZoneSystem.SectorIndex>), nameof(HashSet<ZoneSystem.SectorIndex>.Clear))))
     .Advance(1)
@@ -96,10 +96,13 @@ public static class ZonePatches
     => __state = PeerActive.Enter(peer.m_peer);
 
   [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.ReleaseNearbyZDOS))]
-  [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.IsInPeerActiveArea))]
   [HarmonyPrefix]
   private static void ActiveArea_Prefix(long uid, out ZNetPeer? __state)
     => __state = PeerActive.Enter(ZNet.instance.GetPeer(uid));
+
+  [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.IsInPeerActiveArea))]
+  [HarmonyPrefix]
+  private static void IsInPeerActiveArea_Prefix(long uid, out ZNetPeer? __state) => ActiveArea_Prefix(uid, out __state);
 
   [HarmonyPatch(typeof(ZDOMan.ZDOPeer), nameof(ZDOMan.ZDOPeer.ZDOSectorInvalidated))]
   [HarmonyPrefix]
@@ -107,9 +110,6 @@ public static class ZonePatches
     => __state = PeerActive.Enter(__instance.m_peer);
 
   [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.CreateSyncList))]
-  [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.ReleaseNearbyZDOS))]
-  [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.IsInPeerActiveArea))]
-  [HarmonyPatch(typeof(ZDOMan.ZDOPeer), nameof(ZDOMan.ZDOPeer.ZDOSectorInvalidated))]
   [HarmonyFinalizer]
   private static Exception? RestoreContext(ZNetPeer? __state, Exception? __exception)
   {
@@ -117,4 +117,19 @@ public static class ZonePatches
     PeerActive.Context = __state;
     return __exception;
   }
+
+  [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.ReleaseNearbyZDOS))]
+  [HarmonyFinalizer]
+  private static Exception? ReleaseNearbyZDOS_Finalizer(ZNetPeer? __state, Exception? __exception) =>
+    RestoreContext(__state, __exception);
+
+  [HarmonyPatch(typeof(ZDOMan), nameof(ZDOMan.IsInPeerActiveArea))]
+  [HarmonyFinalizer]
+  private static Exception? IsInPeerActiveArea_Finalizer(ZNetPeer? __state, Exception? __exception) =>
+    RestoreContext(__state, __exception);
+
+  [HarmonyPatch(typeof(ZDOMan.ZDOPeer), nameof(ZDOMan.ZDOPeer.ZDOSectorInvalidated))]
+  [HarmonyFinalizer]
+  private static Exception? ZDOSectorInvalidated_Finalizer(ZNetPeer? __state, Exception? __exception) =>
+    RestoreContext(__state, __exception);
 }
