@@ -1,5 +1,5 @@
-// Plays the host for one run: loads the mod as the mod loader would, starts a dedicated server and
-// connects one client by hand. Edit BepInEx/config/RenderLimits.cfg and run it again to see the change.
+// Plays the host: loads the mod as the mod loader would, starts a dedicated server and connects one
+// client by hand. Edit BepInEx/config/RenderLimits.cfg and run it again to see the change.
 using System;
 using RenderLimits;
 
@@ -17,24 +17,21 @@ client.m_other = toClient;
 server.m_peers.Add(new ZNetPeer { m_rpc = toClient });
 toClient.Register<ZPackage>("PeerInfo", server.RPC_PeerInfo);
 client.Register<ZPackage>("RPC_ValidatedSimulationDistance",
-  (_, package) => Console.WriteLine($"Client told: {Show(SimulationDistance.Deserialize(ref package))}"));
-client.Register<bool>(ForceZones.RPC_FORCE_ACTIVE_REPLY,
-  (_, accepted) => Console.WriteLine($"Forced zones {(accepted ? "accepted" : "refused")}"));
+  (_, package) => Console.WriteLine($"Client asked for 8 + 8, told: {Show(SimulationDistance.Deserialize(ref package))}"));
+client.Register<bool>(ForceZones.RPC_FORCE_ACTIVE_REPLY, (_, accepted) => Console.WriteLine($"Zone 0,0 forced: {accepted}"));
 
-var info = new ZPackage();
-info.Write(42L);
-client.Invoke("PeerInfo", info);
-var request = new ZPackage();
-new SimulationDistance(8, 8, true).Serialize(ref request);
-request.Write(3);
-Console.WriteLine($"Client asks for: {Show(new SimulationDistance(8, 8, true))}, active area 3");
-client.Invoke("RPC_RequestValidSimulationDistance", request);
-Console.WriteLine($"Client's active area: {PeerActive.Active(server.GetPeer(42))}");
-var zones = new ZPackage();
-zones.Write(1);
-zones.Write(new Vector2s(0, 0));
-client.Invoke(ForceZones.RPC_FORCE_ACTIVE, zones);
+var package = new ZPackage();
+package.Write(42L);
+client.Invoke("PeerInfo", package);
+package = new ZPackage();
+new SimulationDistance(8, 8, true).Serialize(ref package);
+package.Write(3);
+client.Invoke("RPC_RequestValidSimulationDistance", package);
+Console.WriteLine($"Client's active area (asked for 3): {PeerActive.Active(server.GetPeer(42))}");
+package = new ZPackage();
+package.Write(1);
+package.Write(new Vector2s(0, 0));
+client.Invoke(ForceZones.RPC_FORCE_ACTIVE, package);
 
 static string Show(SimulationDistance distance) =>
-  $"loaded {distance.NearSimulationDistance}, ghost {distance.FarSimulationDistance}, " +
-  (distance.IsClassic ? "classic" : "round");
+  $"loaded {distance.NearSimulationDistance} + ghost {distance.FarSimulationDistance}" + (distance.IsClassic ? "" : ", round");

@@ -29,17 +29,14 @@ public static class Configuration
   {
     config = file;
     // The defaults give the game's own distance.
-    loadedArea = Bind("General", "Loaded area", 3, "Zones around the player that are loaded.", LimitManager.Update);
-    generatedArea = Bind("General", "Generated area", 4, "Zones around the player that are generated.",
-      LimitManager.Update);
-    activeArea = Bind("General", "Active area", 1, "Zones around the player whose objects are active.",
-      LimitManager.Update);
-    classicShape = Bind("General", "Classic shape", true, "Square areas as in the game; otherwise round.",
-      LimitManager.Update);
-    maximumGeneratedArea = Bind("Server", "Maximum generated area", 10, "Largest generated area a client may ask for.",
+    loadedArea = Bind("General", "Loaded area", 3, "Zones loaded around the player.", LimitManager.Update);
+    generatedArea = Bind("General", "Generated area", 4, "Zones generated around the player.", LimitManager.Update);
+    activeArea = Bind("General", "Active area", 1, "Zones active around the player.", LimitManager.Update);
+    classicShape = Bind("General", "Classic shape", true, "Square areas; else round.", LimitManager.Update);
+    maximumGeneratedArea = Bind("Server", "Maximum generated area", 10, "Largest generated area for a client.",
       LimitManager.UpdateMaximum);
-    allowForceActive = file.Bind("Server", "Allow force active", true, "Whether clients may keep zones active.");
-    maximumForceActive = file.Bind("Server", "Maximum force active", 10, "Most zones one client may keep active.");
+    allowForceActive = file.Bind("Server", "Allow force active", true, "Clients may keep zones active.");
+    maximumForceActive = file.Bind("Server", "Maximum force active", 10, "Zones one client may keep active.");
     InitSettings();
   }
 
@@ -59,7 +56,7 @@ public static class Configuration
   {
     ForceActive = new HashSet<Vector2s>();
     if (!ZNet.instance || ZNet.instance.GetWorldName() is not { Length: > 0 } world) return;
-    var entry = config.Bind("Force active", world, "", "Zones kept active in this world, e.g. 0,0;3,-2.");
+    var entry = config.Bind("Force active", world, "", "Zones kept active, e.g. 0,0;3,-2.");
     if (entry != forceActive)
     {
       if (forceActive != null) forceActive.SettingChanged -= ForceActiveChanged;

@@ -13,9 +13,7 @@ namespace BepInEx
   [AttributeUsage(AttributeTargets.Class)]
   public class BepInPlugin(string guid, string name, string version) : Attribute
   {
-    public string GUID = guid;
-    public string Name = name;
-    public string Version = version;
+    public string GUID = guid, Name = name, Version = version;
   }
 
   public static class Paths
@@ -34,21 +32,19 @@ namespace BepInEx
 
 namespace BepInEx.Configuration
 {
-  public abstract class ConfigEntryBase(ConfigFile file, string section, string key, string description)
+  public abstract class ConfigEntryBase(string section, string key, string description)
   {
-    public readonly ConfigFile File = file;
-    public readonly string Section = section, Key = key, Description = description;
-    internal abstract string Text { get; }
+    internal readonly string Section = section, Key = key, Description = description;
     public event EventHandler SettingChanged;
 
-    // Takes the file's text when it parses and differs; returns whether the value changed.
-    internal abstract bool Parse(string text);
+    // The value as the file writes it; setting it parses the file's text.
+    internal abstract string Text { get; set; }
 
     internal void OnSettingChanged() => SettingChanged?.Invoke(this, EventArgs.Empty);
   }
 
   public class ConfigEntry<T>(ConfigFile file, string section, string key, T value, string description)
-    : ConfigEntryBase(file, section, key, description)
+    : ConfigEntryBase(section, key, description)
   {
     private T value = value;
 
@@ -57,34 +53,17 @@ namespace BepInEx.Configuration
       get => value;
       set
       {
-        lock (File)
-        {
-          if (EqualityComparer<T>.Default.Equals(this.value, value)) return;
-          this.value = value;
-          File.Save();
-        }
-
+        if (EqualityComparer<T>.Default.Equals(this.value, value)) return;
+        this.value = value;
+        file.Save();
         OnSettingChanged();
       }
     }
 
-    internal override string Text => value?.ToString() ?? "";
-
-    internal override bool Parse(string text)
+    internal override string Text
     {
-      T parsed;
-      try
-      {
-        parsed = (T)Convert.ChangeType(text, typeof(T));
-      }
-      catch (FormatException)
-      {
-        return false;
-      }
-
-      if (EqualityComparer<T>.Default.Equals(value, parsed)) return false;
-      value = parsed;
-      return true;
+      get => $"{value}";
+      set => this.value = (T)Convert.ChangeType(value, typeof(T));
     }
   }
 
@@ -95,48 +74,43 @@ namespace BepInEx.Configuration
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
     {
-      lock (this)
-      {
-        if (entries.TryGetValue((section, key), out var bound)) return (ConfigEntry<T>)bound;
-        var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
-        if (Read().TryGetValue((section, key), out var text)) entry.Parse(text);
-        entries[(section, key)] = entry;
-        Save();
-        return entry;
-      }
+      if (entries.TryGetValue((section, key), out var bound)) return (ConfigEntry<T>)bound;
+      var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
+      if (Read().TryGetValue((section, key), out var text)) entry.Text = text;
+      entries[(section, key)] = entry;
+      Save();
+      return entry;
     }
 
     public void Reload()
     {
-      List<ConfigEntryBase> changed;
-      lock (this)
+      var values = Read();
+      foreach (var entry in entries.Values)
       {
-        var values = Read();
-        changed = entries.Values.Where(e => values.TryGetValue((e.Section, e.Key), out var text) && e.Parse(text)).ToList();
+        var before = entry.Text;
+        if (values.TryGetValue((entry.Section, entry.Key), out var text)) entry.Text = text;
+        if (entry.Text != before) entry.OnSettingChanged();
       }
-
-      foreach (var entry in changed) entry.OnSettingChanged();
     }
 
     private Dictionary<(string, string), string> Read()
     {
       var values = new Dictionary<(string, string), string>();
-      if (!System.IO.File.Exists(ConfigFilePath)) return values;
       var section = "";
-      foreach (var line in System.IO.File.ReadAllLines(ConfigFilePath).Select(l => l.Trim()))
-        if (line.StartsWith('[') && line.EndsWith(']')) section = line[1..^1];
+      foreach (var line in File.Exists(ConfigFilePath) ? File.ReadAllLines(ConfigFilePath) : [])
+        if (line.StartsWith('[')) section = line.Trim('[', ']');
         else if (!line.StartsWith('#') && line.IndexOf('=') is > 0 and var at)
           values[(section, line[..at].Trim())] = line[(at + 1)..].Trim();
       return values;
     }
 
-    // Writes every bound entry and keeps the file's keys that nothing has bound yet.
+    // Writes every bound entry and keeps the keys of the file that nothing has bound yet.
     internal void Save()
     {
       var values = Read();
       foreach (var entry in entries.Values) values[(entry.Section, entry.Key)] = entry.Text;
       var lines = new List<string>();
-      foreach (var section in values.Keys.GroupBy(k => k.Item1))
+      foreach (var section in values.Keys.GroupBy(key => key.Item1))
       {
         lines.Add($"[{section.Key}]");
         foreach (var key in section)
@@ -149,7 +123,7 @@ namespace BepInEx.Configuration
       }
 
       Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath)!);
-      System.IO.File.WriteAllLines(ConfigFilePath, lines);
+      File.WriteAllLines(ConfigFilePath, lines);
     }
   }
 }

@@ -10,9 +10,7 @@ public static class GraphicsSettingsManager
 {
   public static SimulationDistance GetSimulationDistance() => SimulationDistance.OriginalDistance;
 
-  public static void ApplyQualitySettings()
-  {
-  }
+  public static void ApplyQualitySettings() { }
 }
 
 public struct SimulationDistance(int near, int far, bool isClassic)
@@ -135,17 +133,11 @@ public class ZNet : MonoBehaviour
     else rpc.Register<ZPackage>("RPC_ValidatedSimulationDistance", RPC_ValidatedSimulationDistance);
   }
 
-  public void SimulationDistanceServerHandshake()
-  {
-  }
+  public void SimulationDistanceServerHandshake() { }
 
-  public void RPC_ValidatedSimulationDistance(ZRpc rpc, ZPackage pkg)
-  {
-  }
+  public void RPC_ValidatedSimulationDistance(ZRpc rpc, ZPackage pkg) { }
 
-  public void RPC_RequestValidSimulationDistance(ZRpc rpc, ZPackage pkg)
-  {
-  }
+  public void RPC_RequestValidSimulationDistance(ZRpc rpc, ZPackage pkg) { }
 }
 
 public class ZoneSystem : MonoBehaviour
@@ -260,14 +252,11 @@ public class ZNetScene : MonoBehaviour
 public class SpawnArea : MonoBehaviour
 {
   public float m_triggerDistance;
-
   public bool UpdateSpawn() => Vector3.Distance(ZNet.instance.GetReferencePosition(), transform.position) < m_triggerDistance;
 }
 
 public class CreatureSpawner : MonoBehaviour
 {
   public float m_triggerDistance;
-
-  public bool UpdateSpawner() =>
-    Vector3.Distance(ZNet.instance.GetReferencePosition(), transform.position) < m_triggerDistance;
+  public bool UpdateSpawner() => Vector3.Distance(ZNet.instance.GetReferencePosition(), transform.position) < m_triggerDistance;
 }
