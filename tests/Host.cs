@@ -10,12 +10,12 @@ using Xunit;
 
 namespace RenderLimits.Tests;
 
-/// <summary>
-/// Loads the mod once, as the mod loader does, and plays the game's host. The tests share its
-/// patches and static state, so they run one at a time.
-/// </summary>
+// Loads the mod once, as the mod loader does, and plays the game's host; the tests share the
+// patches and the mod's static state, so they run one at a time.
 public static class Host
 {
+  public const string Validated = "RPC_ValidatedSimulationDistance";
+  public const string RequestValid = "RPC_RequestValidSimulationDistance";
   public static readonly Plugin Plugin;
   public static readonly string LoadedFile;
   public static readonly SimulationDistance LoadedDistance;
@@ -29,8 +29,8 @@ public static class Host
     Plugin.Awake();
     LoadedFile = File.ReadAllText(Plugin.Config.ConfigFilePath);
     LoadedDistance = GraphicsSettingsManager.GetSimulationDistance();
-    // Only the reload test lets the watcher run, so that no reload races another test.
-    Watcher.EnableRaisingEvents = false;
+    // Only the reload test lets the watcher see the file, so that no reload races another test.
+    Watcher.Filter = "none";
   }
 
   public static FileSystemWatcher Watcher => (FileSystemWatcher)typeof(Plugin)
@@ -39,9 +39,7 @@ public static class Host
   public static void Set<T>(string section, string key, T value) =>
     Plugin.Config.Bind(section, key, value, "").Value = value;
 
-  /// <summary>
-  /// Fresh game objects and the default settings; a server is dedicated.
-  /// </summary>
+  // Fresh game objects and the default settings; a server is dedicated.
   public static ZNet Start(bool server, string world = "")
   {
     ZNet.instance = null;
@@ -60,9 +58,7 @@ public static class Host
     return net;
   }
 
-  /// <summary>
-  /// Connects a peer and returns the connection's far end, which the test plays.
-  /// </summary>
+  // Connects a peer and returns the connection's far end, which the test plays.
   public static ZRpc Connect(ZNet net, out ZNetPeer peer)
   {
     var other = new ZRpc();
@@ -75,9 +71,6 @@ public static class Host
   public static void PeerInfo(ZNet net, ZNetPeer peer, long uid) =>
     net.RPC_PeerInfo(peer.m_rpc, Package(package => package.Write(uid)));
 
-  /// <summary>
-  /// Connects a client to the server with the peer info and returns the client's end.
-  /// </summary>
   public static ZRpc Client(ZNet server, long uid, out ZNetPeer peer)
   {
     var other = Connect(server, out peer);
@@ -85,9 +78,7 @@ public static class Host
     return other;
   }
 
-  /// <summary>
-  /// A package as it arrives: written, then read from its start.
-  /// </summary>
+  // A package as it arrives: written, then read from its start.
   public static ZPackage Package(Action<ZPackage> write)
   {
     var package = new ZPackage();
@@ -103,7 +94,7 @@ public static class Host
   }
 
   public static void Request(ZRpc client, SimulationDistance distance, int? active = null) =>
-    client.Invoke("RPC_RequestValidSimulationDistance", Package(package =>
+    client.Invoke(RequestValid, Package(package =>
     {
       distance.Serialize(ref package);
       if (active is { } area) package.Write(area);
@@ -118,8 +109,5 @@ public static class Host
 
   public static SimulationDistance Read(ZPackage package) => SimulationDistance.Deserialize(ref package);
 
-  /// <summary>
-  /// The centre of a zone.
-  /// </summary>
   public static Vector3 At(int x, int y) => new(x * 64, 0, y * 64);
 }
