@@ -7,7 +7,7 @@ using static RenderLimits.Tests.Host;
 
 namespace RenderLimits.Tests;
 
-public class JobTests
+public class FeatureTests
 {
   [Fact]
   public void LoadTheMod()
@@ -90,15 +90,15 @@ public class JobTests
   [Fact]
   public void ForcedZonesClientSide()
   {
-    var client = Start(false, "Job7");
-    Set("Force active", "Job7", "5,5");
+    var client = Start(false, "ClientZones");
+    Set("Force active", "ClientZones", "5,5");
     var server = Connect(client, out var peer);
     var requests = Receive<ZPackage>(server, ForceZones.RPC_FORCE_ACTIVE);
     PeerInfo(client, peer, 1);
     Assert.False(ZNetScene.PointInsideActiveArea(At(5, 5), At(0, 0)));
     server.Invoke(ForceZones.RPC_FORCE_ACTIVE_REPLY, true);
     Assert.True(ZNetScene.PointInsideActiveArea(At(5, 5), At(0, 0)));
-    Set("Force active", "Job7", "5,5;6,6");
+    Set("Force active", "ClientZones", "5,5;6,6");
     Assert.Equal([1, 2], requests.ConvertAll(request => request.ReadInt()));
     server.Invoke(ForceZones.RPC_FORCE_ACTIVE_REPLY, false);
     Assert.False(ZNetScene.PointInsideActiveArea(At(5, 5), At(0, 0)));
@@ -123,8 +123,8 @@ public class JobTests
   [Fact]
   public void ForcedZonesKeptAlive()
   {
-    var server = Start(true, "Job9");
-    Set("Force active", "Job9", "5,5");
+    var server = Start(true, "KeptZones");
+    Set("Force active", "KeptZones", "5,5");
     var client = Client(server, 7, out var peer);
     ForceActive(client, 1, new Vector2s(6, 6));
     ZDO local = new() { m_position = At(5, 5) }, remote = new() { m_position = At(6, 6) };
@@ -143,8 +143,8 @@ public class JobTests
   [Fact]
   public void SpawnersInForcedZones()
   {
-    Start(true, "Job10");
-    Set("Force active", "Job10", "5,5");
+    Start(true, "SpawnerZones");
+    Set("Force active", "SpawnerZones", "5,5");
     SpawnArea forced = new() { m_triggerDistance = 10 }, other = new() { m_triggerDistance = 10 };
     forced.transform.position = At(5, 5);
     other.transform.position = At(6, 6);
